@@ -18,9 +18,21 @@ internal sealed class Fpdf : IDisposable
 
     /// <summary>
     /// Runs once before any font is built, so "Times New Roman" can be resolved from the installed
-    /// Windows fonts.
+    /// Windows fonts, and off Windows from Liberation Serif.
     /// </summary>
-    static Fpdf() => PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+    static Fpdf()
+    {
+        PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        if (!OperatingSystem.IsWindows()) PdfSharp.Fonts.GlobalFontSettings.FontResolver = new LiberationSerif();
+    }
+
+    /// <summary>Liberation Serif (fonts-liberation) tiene las métricas de Times New Roman.</summary>
+    private sealed class LiberationSerif : PdfSharp.Fonts.IFontResolver
+    {
+        public PdfSharp.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic) =>
+            new(bold ? "LiberationSerif-Bold" : "LiberationSerif-Regular");
+        public byte[] GetFont(string faceName) => File.ReadAllBytes($"/usr/share/fonts/truetype/liberation/{faceName}.ttf");
+    }
 
     public int PageNo => doc.PageCount;
 

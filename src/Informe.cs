@@ -204,6 +204,7 @@ internal static class Informe
             tipoFumigacionOficial=S(tipo,"nombreoficial"),
             inicio=finicial==0?"":FechaLarga(finicial),
             fin=ffinal==0?"":FechaLarga(ffinal),
+            informe=FechaLarga(DateTimeOffset.Now.ToUnixTimeSeconds()),
             inicial=conIni,
             final=conFin,
             inyeccion,

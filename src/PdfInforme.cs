@@ -104,17 +104,17 @@ internal static class PdfInforme
         p.SetFont("", 10);
         N(p, new[] { "Servicios Demo", "", "", "", "", "  Página N° " + p.PageNo },
             null, null, 5, 10, new[] { "L", "L", "L", "L", "L", "R" });
-        N(p, new[] { "Id Proceso :N°" + Str(m, "idCorto"), "", "", Str(m, "titulo1").Trim() },
+        N(p, new[] { "Id Proceso :N°" + Str(m, "idReal"), "", "", Str(m, "titulo").Trim() },
             null, null, 5, 10, new[] { "L", "L", "L", "R" });
-        N(p, new[] { "", "", "", Str(m, "titulo2").Trim() },
+        N(p, new[] { "", "", "", Str(m, "subtitulo").Trim() },
             null, null, 5, 10, new[] { "L", "L", "L", "R" });
         Titulo1(p, "INFORME DE FUMIGACIÓN CON BROMURO DE METILO");
-        Titulo1(p, Str(m, "tipo"));
+        Titulo1(p, Str(m, "tipoFumigacionOficial"));
         Linea(p);
         N(p, new[] { titulo }, null, new[] { "B" }, 5, 10);
         Linea(p);
         N7(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
-        N7(p, new[] { Str(m, "tipo"), Str(m, "camara"), Str(m, "inicio"), Str(m, "informe") }, "");
+        N7(p, new[] { Str(m, "tipoFumigacionOficial"), Str(m, "camara"), Str(m, "inicio"), Str(m, "informe") }, "");
         N7(p, new[] { "Solicitud:" }, "B");
         Linea(p);
     }
@@ -125,7 +125,7 @@ internal static class PdfInforme
         Cabecera(pdf, m, "1.- RECORD DE FRUTAS POR PALLET");
 
         // Con.ini / Con.fin
-        foreach (var (etiqueta, clave) in new[] { ("Con.ini:", "conIni"), ("Con.fin:", "conFin") })
+        foreach (var (etiqueta, clave) in new[] { ("Con.ini:", "inicial"), ("Con.fin:", "final") })
         {
             var c = P(m, clave);
             if (c.ValueKind != JsonValueKind.Object)
@@ -135,8 +135,8 @@ internal static class PdfInforme
             else
             {
                 N8(pdf, new[] { etiqueta, Gr(Num(c, "dosis")) + "  (gr/m3)",
-                    "T.Min:", F1(Num(c, "tmin")) + "(°C)", "F/H:", Str(c, "fecha"),
-                    "Cant inyec:", Gr(Num(c, "kg")) + "(Kg)" },
+                    "T.Min:", F1(Num(c, "temperatura")) + "(°C)", "F/H:", Str(c, "fecha"),
+                    "Cant inyec:", Gr(Num(c, "masa")) + "(Kg)" },
                     new double[] { 8, 15, 7, 15, 6, 21, 13, 15 },
                     new[] { "", "", "", "", "", "", "B", "" });
             }
@@ -148,23 +148,23 @@ internal static class PdfInforme
         // Balances 1 and 2 (indices 0 and 1) belong to the injection, balances 3 and 4 (indices 2
         // and 3) to the re-injection, but the labels keep saying Bal. 1 and Bal.2.
         foreach (var (titulo, bal1, bal2, inicio, fin, total) in new[] {
-            ("INYECCIÓN",   0, 1, Fy(iny, "inicioIny"), Fy(iny, "finIny"),      Gr(Num(iny, "total"))),
-            ("Re-INYECCIÓN",2, 3, Fy(iny, "inicioRe"),  Fy(iny, "finRe"),       Gr(Num(iny, "totalRe"))) })
+            ("INYECCIÓN",   0, 1, Fy(iny, "tiempoInyeccionInicial"), Fy(iny, "tiempoInyeccionFinal"),      Gr(Num(iny, "totalPesoInyeccion"))),
+            ("Re-INYECCIÓN",2, 3, Fy(iny, "tiempoReinyeccionInicial"),  Fy(iny, "tiempoReinyeccionFinal"),       Gr(Num(iny, "totalPesoReinyeccion"))) })
         {
             N7(pdf, new[] { titulo }, "BU");
-            N8(pdf, new[] { "Peso Ini Bal. 1", PesoTexto(P(iny, "pesoIni"), bal1) + " (Kg)",
-                "Peso ini Bal.2", PesoTexto(P(iny, "pesoIni"), bal2) + " (Kg)", "Inicio Iny.", inicio ?? "--" }, w2, B(""));
-            N8(pdf, new[] { "Peso Fin Bal. 1", PesoTexto(P(iny, "pesoFin"), bal1) + " (Kg)",
-                "Peso Fin Bal.2", PesoTexto(P(iny, "pesoFin"), bal2) + " (Kg)", "Fin Iny.", fin ?? "--" }, w2, B(""));
+            N8(pdf, new[] { "Peso Ini Bal. 1", PesoTexto(P(iny, "pesoInyeccion"), bal1) + " (Kg)",
+                "Peso ini Bal.2", PesoTexto(P(iny, "pesoInyeccion"), bal2) + " (Kg)", "Inicio Iny.", inicio ?? "--" }, w2, B(""));
+            N8(pdf, new[] { "Peso Fin Bal. 1", PesoTexto(P(iny, "pesoReinyeccion"), bal1) + " (Kg)",
+                "Peso Fin Bal.2", PesoTexto(P(iny, "pesoReinyeccion"), bal2) + " (Kg)", "Fin Iny.", fin ?? "--" }, w2, B(""));
             N8(pdf, new[] { "Inyec Bal. 1", Inyec(iny, bal1) + " (Kg)", "Inyec bal.2",
                 Inyec(iny, bal2) + " (Kg)", "Total Iny:", total + " (Kg)" }, w2, new[] { "", "", "", "", "B", "" });
             Linea(pdf);
         }
 
         N7(pdf, new[] { "TOTAL INYECTADO" }, "BU");
-        N8(pdf, new[] { "Inyeccion:", Gr(Num(iny, "total")) + " (kg)",
-            "Reinyección:", Gr(Num(iny, "totalRe")) + " (Kg)",
-            "Total:", Gr(Num(iny, "granTotal")) + " (Kg)" },
+        N8(pdf, new[] { "Inyeccion:", Gr(Num(iny, "totalPesoInyeccion")) + " (kg)",
+            "Reinyección:", Gr(Num(iny, "totalPesoReinyeccion")) + " (Kg)",
+            "Total:", Gr(Num(iny, "totalPesoConsumido")) + " (Kg)" },
             new double[] { 15, 10, 15, 10, 15, 10 }, new[] { "B", "", "B", "", "B", "" });
         Linea(pdf);
 
@@ -174,11 +174,11 @@ internal static class PdfInforme
             string[] etiquetas = { "Amb:", "Ppa 1:", "Ppa 2:", "Ppa 3:", "Ppa 4:", "Ppa 5:" };
             int ii = 0;
             // etiquetas holds only six labels, so a seventh reading would throw IndexOutOfRange.
-            // If "insp" is not an array, EnumerateArray throws.
-            foreach (var t in P(m, "insp").EnumerateArray())
+            // If "inspeccion" is not an array, EnumerateArray throws.
+            foreach (var t in P(m, "inspeccion").EnumerateArray())
             {
                 insp.Add(etiquetas[ii++]);
-                var v = P(t, "valor");
+                var v = P(t, "t");
                 // Readings arrive in tenths of a degree; 253 is printed as "25.3(°C)".
                 insp.Add(v.ValueKind == JsonValueKind.Number ? F1(v.GetDecimal() / 10m) + "(°C)" : "NR");
             }
@@ -188,7 +188,7 @@ internal static class PdfInforme
         }
         Linea(pdf);
 
-        JsonElement datos = P(m, "datos");
+        JsonElement datos = P(m, "productos");
         N7(pdf, new[] { "DETALLE DE PRODUCTOS" }, "BU");
         var w3 = new double[] { 14, 10, 10, 24, 21, 21 };
         N8(pdf, new[] { "Producto", "#Pallets", "#Cajas", "Procedencia", "Origen", "Destino" }, w3, B(""));
@@ -206,9 +206,9 @@ internal static class PdfInforme
 
         N7(pdf, new[] { "CERTIFICADOS" }, "BU");
         var w4 = new double[] { 25, 15, 5, 15 };
-        N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado1_ini"), "al", Str(datos, "certificado1_fin") }, w4, B(""));
-        if (Str(datos, "certificado2_ini").Trim() != "")
-            N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado2_ini").Trim(), "al", Str(datos, "certificado2_fin").Trim() }, w4, B(""));
+        N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado1Ini"), "al", Str(datos, "certificado1Fin") }, w4, B(""));
+        if (Str(datos, "certificado2Ini").Trim() != "")
+            N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado2Ini").Trim(), "al", Str(datos, "certificado2Fin").Trim() }, w4, B(""));
         Linea(pdf);
         N8(pdf, new[] { "INSPECTOR:", Str(datos, "inspector"), "OPERADOR :", Str(datos, "operador") },
             new double[] { 15, 25, 15, 25 }, new[] { "B", "", "B", "" });
@@ -236,8 +236,8 @@ internal static class PdfInforme
                     N20(pdf, unds, w5, "");
                     y = 0;
                 }
-                var linea = new List<string> { Str(l, "f"), Str(l, "h") };
-                foreach (var t in P(l, "temps").EnumerateArray())
+                var linea = new List<string> { Str(l, "fechaIso"), Str(l, "hora") };
+                foreach (var t in P(l, "temperaturas").EnumerateArray())
                 {
                     // GetInt32 throws if a temperature is not an integer.
                     int v = t.GetInt32();
@@ -251,15 +251,15 @@ internal static class PdfInforme
                 N20(pdf, linea.ToArray(), w5, "");
             }
             Linea(pdf);
-            N8(pdf, new[] { "Temperatura mínima del Proceso :", Str(m, "tminTexto") }, new double[] { 40, 60 }, new[] { "B", "" });
+            N8(pdf, new[] { "Temperatura mínima del Proceso :", Str(m, "tempMinTexto") }, new double[] { 40, 60 }, new[] { "B", "" });
             Linea(pdf);
         }
 
         // Página 3: REGISTRO DE CONCENTRACIONES
         {
             // The count of concentration names chooses the column layout: 3, 4, or anything else,
-            // which gets the 6-point layout. This throws if "nombresConc" is not an array.
-            int cc = P(m, "nombresConc").GetArrayLength();
+            // which gets the 6-point layout. This throws if "nombresConcentracion" is not an array.
+            int cc = P(m, "nombresConcentracion").GetArrayLength();
             N7(pdf, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
             Linea(pdf);
             string[] cab; double[] w6;
@@ -276,7 +276,7 @@ internal static class PdfInforme
             // Four columns are fixed (date, time, responsible, equipment); the rest hold point
             // values. Missing values print as blank and extra values are dropped.
             int ccr = cab.Length - 4;
-            foreach (var l in P(m, "conc").EnumerateArray())
+            foreach (var l in P(m, "mediciones").EnumerateArray())
             {
                 // Paging here uses the cursor position in millimetres, not a row count. 255 leaves
                 // room before the bottom of the 279.4 mm page.
@@ -285,12 +285,12 @@ internal static class PdfInforme
                     Cabecera(pdf, m, "3.- REGISTRO DE CONCENTRACIONES (cont.)");
                     Linea(pdf);
                 }
-                var linea = new List<string> { Str(l, "f"), Str(l, "h") };
+                var linea = new List<string> { Str(l, "fechaIso"), Str(l, "hora") };
                 var valores = P(l, "valores").EnumerateArray().Select(v => v.GetInt32()).ToList();
                 for (int c = 0; c < ccr; c++)
                     linea.Add(c < valores.Count ? (valores[c] == -555 ? "---" : valores[c].ToString(Inv)) : "");
-                linea.Add(Str(l, "responsable"));
-                linea.Add(Str(l, "equipo"));
+                linea.Add(Str(l, "genero"));
+                linea.Add(Str(l, "tipo"));
                 N8(pdf, linea.ToArray(), w6, B(""));
             }
             Linea(pdf);
@@ -306,7 +306,7 @@ internal static class PdfInforme
             // Same paging as the readings: a header page before the first alarm, then 36 alarms
             // per page.
             int y = 300;
-            foreach (var l in P(m, "alarmas").EnumerateArray())
+            foreach (var l in P(m, "mensajes").EnumerateArray())
             {
                 if (++y > 35)
                 {
@@ -315,7 +315,7 @@ internal static class PdfInforme
                     N8(pdf, new[] { "Fecha", "Hora", "Mensaje" }, w7, B("BBB"));
                     y = 0;
                 }
-                N8(pdf, new[] { Str(l, "f"), Str(l, "h"), Str(l, "msg") }, w7, B(""));
+                N8(pdf, new[] { Str(l, "fecha"), Str(l, "hora"), Str(l, "texto") }, w7, B(""));
             }
             Linea(pdf);
             Linea(pdf);
@@ -338,5 +338,5 @@ internal static class PdfInforme
     }
 
     private static string Inyec(JsonElement iny, int idx) =>
-        Gr(Math.Round(Peso(P(iny, "pesoIni"), idx) - Peso(P(iny, "pesoFin"), idx), 1));
+        Gr(Math.Round(Peso(P(iny, "pesoInyeccion"), idx) - Peso(P(iny, "pesoReinyeccion"), idx), 1));
 }

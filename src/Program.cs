@@ -1,9 +1,13 @@
 using System.Text.Json;
 using Dapper;
+using FumWeb;
+using FumWeb.Pesaje_Clientes;
 using Microsoft.Data.SqlClient;
 
 // Web local de fumigaciones: procesos + historial en SQL Server, con auditoría de cambios.
 var builder = WebApplication.CreateBuilder(args);
+// nombres JSON tal como están escritos (PesajeXCliente: NOMBRE, PRODUCTO…)
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
 string cs = app.Configuration.GetConnectionString("Fum")!;
 string auditPath = Path.Combine(app.Environment.ContentRootPath, "App_Data", "auditoria.log");
@@ -12,6 +16,8 @@ app.UseDefaultFiles();
 app.UseStaticFiles();
 
 SqlConnection Conn() => new(cs);
+PesajeService.Cs = cs;
+app.MapGroup("/api/pesaje").MapPesajeEndPoints().MapPesajeClientesEndPoints();
 
 // D1: listado resumen
 app.MapGet("/api/procesos", async () =>

@@ -127,3 +127,23 @@ public class SolicitudPesaje
         public int? UsaConfigCliente{get;set;}
     }
 internal record Bal(long id, decimal peso);
+
+/// <summary>OSM (orden) con su nombre, tal como aparece en los pesajes.</summary>
+public class CodigoOSM
+    {
+        public int OSM { get; set; }
+        public string? NOM_OSM { get; set; }
+    }
+
+/// <summary>Pesaje que se deja en la tabla Tbal.</summary>
+public class TBal
+    {
+        public int BALANZA { get; set; }
+        public int PID { get; set; }
+        public int LOTE { get; set; }
+        public int CODIGO_PESAJE { get; set; }
+        public int CLIENTECODIGO { get; set; }
+        public int OSM { get; set; }
+        public float MARCA { get; set; }
+        public float PESO { get; set; }
+    }

@@ -176,3 +176,10 @@ public class PesajeXCliente
     public string? OBSERVACIONES { get; set; }    
     public DateTime FECHA_DESPACHO{ get; set; }
 }
+
+/// <summary>Cliente de la tabla Clientes.</summary>
+public class CodigoCliente
+{
+    public int CLIENTECODIGO { get; set; }
+    public string? NOMBRE { get; set; }
+}
