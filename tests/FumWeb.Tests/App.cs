@@ -8,6 +8,10 @@ using Stubs.SqlServer;
 
 namespace FumWeb.Tests;
 
+/// <summary>Una sola app para todas las clases: PesajeService guarda la cadena de conexión en un campo estático.</summary>
+[CollectionDefinition("App")]
+public class AppCollection : ICollectionFixture<App>;
+
 /// <summary>La app bajo prueba, con ConnectionStrings:Fum en un stand-in de SQL Server nuevo en un puerto libre.</summary>
 public sealed class App : WebApplicationFactory<Program>
 {

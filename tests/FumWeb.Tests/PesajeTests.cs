@@ -4,7 +4,8 @@ using System.Text.Json;
 
 namespace FumWeb.Tests;
 
-public class PesajeTests(App app) : IClassFixture<App>
+[Collection("App")]
+public class PesajeTests(App app)
 {
     const string B = "/api/pesaje";
     readonly HttpClient http = app.CreateClient();

@@ -6,7 +6,8 @@ using System.Text.Json;
 
 namespace FumWeb.Tests;
 
-public class ProcesosTests(App app) : IClassFixture<App>
+[Collection("App")]
+public class ProcesosTests(App app)
 {
     const long T0 = 1765000000;
     readonly HttpClient http = app.CreateClient();
