@@ -98,7 +98,7 @@ internal static class Informe
             // is the initial record again.
             var fin=cambio.Count>0?cambio:h3003.Where(h=>L(h,"fecha")>=inifecha).ToList();
             var f0=fin[0];
-            foreach(var c in Analogos){int t=I(f0,c);if(t>-500 && t<tmin)tmin=t;}
+            tmin=555;foreach(var c in Analogos){int t=I(f0,c);if(t>-500 && t<tmin)tmin=t;}
             // The inspection minimum lowers the final temperature only when the dose range never
             // changed.
             if(tempInspMin<tmin && cambio.Count==0)tmin=tempInspMin;

@@ -284,6 +284,7 @@ internal static class PdfInforme
                 {
                     Cabecera(pdf, m, "3.- REGISTRO DE CONCENTRACIONES (cont.)");
                     Linea(pdf);
+                    N8(pdf, cab, w6, Enumerable.Repeat("B", cab.Length).ToArray());
                 }
                 var linea = new List<string> { Str(l, "fechaIso"), Str(l, "hora") };
                 var valores = P(l, "valores").EnumerateArray().Select(v => v.GetInt32()).ToList();

@@ -12,6 +12,7 @@ var app = builder.Build();
 string cs = app.Configuration.GetConnectionString("Fum")!;
 string auditPath = Path.Combine(app.Environment.ContentRootPath, "App_Data", "auditoria.log");
 Directory.CreateDirectory(Path.GetDirectoryName(auditPath)!);
+var auditLock = new object();
 app.UseDefaultFiles();
 app.UseStaticFiles();
 
@@ -80,6 +81,11 @@ app.MapPut("/api/procesos/{id:long}/datos", async (long id, Dictionary<string, J
     using var db = Conn();
     var existe = await db.ExecuteScalarAsync<int>("select count(*) from fum_fumigacion where id=@id", new { id });
     if (existe == 0) return Results.NotFound();
+    // validar todo el cuerpo antes de grabar, sin cambios a medias ("" o null en un entero graba 0)
+    var malo = body.Keys.FirstOrDefault(c => c != "tipofumigacion" && c != "camara" && !camposDatosTxt.Contains(c) && !camposDatosInt.Contains(c));
+    if (malo != null) return Results.BadRequest("Campo no permitido: " + malo);
+    var noEntero = body.Keys.FirstOrDefault(c => camposDatosInt.Contains(c) && body[c].ToString() != "" && !int.TryParse(body[c].ToString(), out _));
+    if (noEntero != null) return Results.BadRequest("Valor no entero: " + noEntero);
     // asegurar fila de datos
     var n = await db.ExecuteScalarAsync<int>("select count(*) from fum_fumigaciondatos where fumigacion=@id", new { id });
     if (n == 0) await db.ExecuteAsync("insert into fum_fumigaciondatos (fumigacion) values (@id)", new { id });
@@ -116,6 +122,9 @@ var camposHist = new HashSet<string>(
 app.MapPut("/api/historial/{id:long}", async (long id, Dictionary<string, JsonElement> body) =>
 {
     using var db = Conn();
+    if (await db.ExecuteScalarAsync<int>("select count(*) from fum_historial where id=@id", new { id }) == 0) return Results.NotFound();
+    var malo = body.Keys.FirstOrDefault(c => c != "fecha" && c != "pesoinyeccion" && c != "equipo" && !camposHist.Contains(c));
+    if (malo != null) return Results.BadRequest("Campo no permitido: " + malo);
     foreach (var (campo, val) in body)
     {
         object? v;
@@ -168,7 +177,7 @@ void Audit(string tabla, long id, string campo, object? antes, object? despues)
 {
     try
     {
-        File.AppendAllText(auditPath,
+        lock (auditLock) File.AppendAllText(auditPath,
             $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{tabla}\t{id}\t{campo}\t{antes}\t=>\t{despues}{Environment.NewLine}");
     }
     catch (Exception ex) { Console.Error.WriteLine("AUDITORIA FALLÓ: " + ex.Message); }

@@ -63,7 +63,8 @@ public class ProcesosTests(App app)
     [Fact]
     public async Task Informe_calcula_dosis_pesos_temperatura_minima_y_mensajes()
     {
-        var m = await http.GetFromJsonAsync<JsonElement>($"/api/procesos/{Proceso(3)}");
+        var id = Proceso(3);
+        var m = await http.GetFromJsonAsync<JsonElement>($"/api/procesos/{id}");
         var ini = m.GetProperty("inicial");
         Assert.Equal(64, ini.GetProperty("dosis").GetInt32());
         Assert.Equal(9.6m, ini.GetProperty("masa").GetDecimal());
@@ -79,6 +80,11 @@ public class ProcesosTests(App app)
         Assert.Contains("Re-inyeccion Peso inicial cilindro 2 : 30 Kg.", textos);
         Assert.Contains("Inyectado adicional 2.5 Kg.", textos);
         Assert.Contains("Advertencia :temperatura bajo rango minimo.", textos);
+        // con cambio de dosis, la temperatura final es la del registro del cambio, sin la mínima inicial ni la de inspección
+        app.Sql($"update fum_historial set rangodosis = 3, {string.Join(", ", Enumerable.Range(1, 15).Select(i => $"pulpa{i} = 190"))}, ambiente1 = 190, ambiente2 = 190 where fecha = {T0 + 1320} and eventid = 3003 and id_fumigacion = {id}");
+        var fin = (await http.GetFromJsonAsync<JsonElement>($"/api/procesos/{id}")).GetProperty("final");
+        Assert.Equal(48, fin.GetProperty("dosis").GetInt32());
+        Assert.Equal(19m, fin.GetProperty("temperatura").GetDecimal());
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/api/procesos/999")).StatusCode);
     }
 

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace FumWeb.Pesaje_Clientes;
 /// <summary>
 /// Route mappings for customer weighings; every POST answers 200 with success and message, or a 500
-/// problem when the service returns false.
+/// problem when the service returns false (the delete answers 400 without lote or cod_pesaje).
 /// </summary>
 public static class PesajeClientes_EndPoints
     {
@@ -70,10 +70,12 @@ public static class PesajeClientes_EndPoints
 
             });
 
-            // The request carries nullable numbers; the casts below throw on a null lote or
-            // cod_pesaje, and that exception is not caught here.
+            // The request carries nullable numbers; a missing lote or cod_pesaje is rejected before
+            // the casts below.
             group.MapPost("/EliminarPesaje_Clientes", async Task<IResult> (DatosPesaje_cliente solicitud) =>
             {
+                if (solicitud.lote == null || solicitud.cod_pesaje == null)
+                    return Results.BadRequest("Faltan lote o cod_pesaje");
                 // Only the three key fields are filled; the non-nullable strings nom_osm and
                 // observaciones keep their null! defaults.
                 Pesaje_Clientes temp_pesaje = new Pesaje_Clientes
