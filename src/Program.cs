@@ -20,7 +20,7 @@ SqlConnection Conn() => new(cs);
 PesajeService.Cs = cs;
 app.MapGroup("/api/pesaje").MapPesajeEndPoints().MapPesajeClientesEndPoints();
 
-// D1: listado resumen
+// listado resumen
 app.MapGet("/api/procesos", async () =>
 {
     using var db = Conn();
@@ -52,7 +52,7 @@ app.MapGet("/api/catalogos", async () =>
     return new { camaras, tipos, eventos = Informe.CatalogoEventos() };
 });
 
-// D2: informe completo de un proceso
+// informe completo de un proceso
 app.MapGet("/api/procesos/{id:long}", async (long id) =>
 {
     using var db = Conn();
@@ -60,7 +60,7 @@ app.MapGet("/api/procesos/{id:long}", async (long id) =>
     return m == null ? Results.NotFound() : Results.Json(m);
 });
 
-// E.1: PDF del informe (mismo JSON que el informe HTML → un solo origen de datos);
+// PDF del informe (mismo JSON que el informe HTML → un solo origen de datos);
 //  ?descargar=1 emite attachment y sin él, inline (vista previa)
 app.MapGet("/api/procesos/{id:long}/pdf", async (long id, int? descargar) =>
 {
@@ -73,7 +73,7 @@ app.MapGet("/api/procesos/{id:long}/pdf", async (long id, int? descargar) =>
         : Results.File(bytes, "application/pdf");
 });
 
-// D2: grabar campos de la fumigación (con auditoría)
+// grabar campos de la fumigación (con auditoría)
 var camposDatosTxt = new[] { "certificado1_ini","certificado1_fin","certificado2_ini","certificado2_fin","producto1","procedencia1","origen1","destino1","operador","inspector" };
 var camposDatosInt = new[] { "pallets1","cajas1","tamb","tppa1","tppa2","tppa3","tppa4","tppa5","duracion" };
 app.MapPut("/api/procesos/{id:long}/datos", async (long id, Dictionary<string, JsonElement> body) =>
@@ -112,7 +112,7 @@ app.MapPut("/api/procesos/{id:long}/datos", async (long id, Dictionary<string, J
     return Results.Ok();
 });
 
-// D3: editar / añadir / eliminar eventos del historial (con auditoría)
+// editar / añadir / eliminar eventos del historial (con auditoría)
 var camposHist = new HashSet<string>(
     Enumerable.Range(1, 15).Select(i => $"pulpa{i}")
         .Concat(new[] { "ambiente1", "ambiente2", "evaporador", "dumper", "ventilador", "valvula",
