@@ -5,7 +5,7 @@ namespace FumWeb;
 /// Route mappings for order weighings, following the same 200-or-500 pattern as the customer
 /// routes.
 /// </summary>
-public static class DataInputs
+public static class Pesaje_EndPoints
     {
         public static RouteGroupBuilder MapPesajeEndPoints(this RouteGroupBuilder group){
 
@@ -31,7 +31,7 @@ public static class DataInputs
                                     statusCode: StatusCodes.Status500InternalServerError);
             });
 
-            // Endpoint para finalizar pesaje
+            // Endpoint para finalizar pesaje administrativamente
             group.MapPost("/finalizarAdmPesaje", async Task<IResult> (SolicitudPesaje solicitud) =>
             {
             bool resultado = await PesajeService.FinalizarAdmPesaje(solicitud);
@@ -61,10 +61,10 @@ public static class DataInputs
 
             });
 
-            // Same body type as the customer move, but handled by MoverBalanzaDs.
+            // Same body type as the customer move, but handled by MoverBalanza.
             group.MapPost("/MoverBalanza", async Task<IResult> (DatosPesaje_Cliente_Mover solicitud) =>
             {
-                bool resultado = await PesajeService.MoverBalanzaDs(solicitud);
+                bool resultado = await PesajeService.MoverBalanza(solicitud);
 
                 return resultado
                     ? Results.Ok(new { success = true, message = "Pesaje movido correctamente" })

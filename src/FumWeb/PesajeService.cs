@@ -57,7 +57,7 @@ public static class PesajeService
         public static Task<bool> Eliminar_Pesaje_Cliente(Pesaje_Clientes.Pesaje_Clientes p) =>
             Ejecutar("delete from Pesajes where CLIENTECODIGO = @cod_cliente and LOTE = @lote and CODIGO_PESAJE = @cod_pesaje", p);
 
-        public static Task<bool> MoverBalanzaDs(DatosPesaje_Cliente_Mover s) =>
+        public static Task<bool> MoverBalanza(DatosPesaje_Cliente_Mover s) =>
             Ejecutar(Mover + " where LOTE = @lote and CODIGO_PESAJE = @Codnpesaje and OSM = @Osm", s);
         public static Task<bool> Mover_Balanza_Cliente(DatosPesaje_Cliente_Mover s) =>
             Ejecutar(Mover + ", OSM = @Osm where LOTE = @lote and CODIGO_PESAJE = @Codnpesaje and CLIENTECODIGO = @Clientecodigo", s);
