@@ -56,7 +56,7 @@ internal static class PdfInforme
 
     // ---------- helpers de dibujo ----------
 
-    private static void N(Fpdf p, string[] datos, double[]? anchos, string[]? bold, double h,
+    private static void Fila(Fpdf p, string[] datos, double[]? anchos, string[]? bold, double h,
         double fs, string[]? aligns = null)
     {
         for (int i = 0; i < datos.Length; i++)
@@ -71,16 +71,16 @@ internal static class PdfInforme
         p.Ln();
     }
 
-    private static void N7(Fpdf p, string[] d, string b) =>
-        N(p, d, null, Enumerable.Repeat(b, d.Length).ToArray(), 5, 10);
+    private static void FilaAlta(Fpdf p, string[] d, string b) =>
+        Fila(p, d, null, Enumerable.Repeat(b, d.Length).ToArray(), 5, 10);
 
-    private static void N8(Fpdf p, string[] d, double[] a, string[] b) =>
-        N(p, d, a, b, 4, 10);
+    private static void FilaNormal(Fpdf p, string[] d, double[] a, string[] b) =>
+        Fila(p, d, a, b, 4, 10);
 
-    private static void N20(Fpdf p, string[] d, double[] a, string b) =>
-        N(p, d, a, Enumerable.Repeat(b, d.Length).ToArray(), 3, 6);
+    private static void FilaChica(Fpdf p, string[] d, double[] a, string b) =>
+        Fila(p, d, a, Enumerable.Repeat(b, d.Length).ToArray(), 3, 6);
 
-    private static void Titulo1(Fpdf p, string t)
+    private static void TituloCentrado(Fpdf p, string t)
     {
         p.SetFont("BU", 10);
         p.Cell(Ancho, 5, t, "C");
@@ -102,20 +102,20 @@ internal static class PdfInforme
         // added.
         p.AddPage();
         p.SetFont("", 10);
-        N(p, new[] { "Servicios Demo", "", "", "", "", "  Página N° " + p.PageNo },
+        Fila(p, new[] { "Servicios Demo", "", "", "", "", "  Página N° " + p.PageNo },
             null, null, 5, 10, new[] { "L", "L", "L", "L", "L", "R" });
-        N(p, new[] { "Id Proceso :N°" + Str(m, "idReal"), "", "", Str(m, "titulo").Trim() },
+        Fila(p, new[] { "Id Proceso :N°" + Str(m, "idReal"), "", "", Str(m, "titulo").Trim() },
             null, null, 5, 10, new[] { "L", "L", "L", "R" });
-        N(p, new[] { "", "", "", Str(m, "subtitulo").Trim() },
+        Fila(p, new[] { "", "", "", Str(m, "subtitulo").Trim() },
             null, null, 5, 10, new[] { "L", "L", "L", "R" });
-        Titulo1(p, "INFORME DE FUMIGACIÓN CON BROMURO DE METILO");
-        Titulo1(p, Str(m, "tipoFumigacionOficial"));
+        TituloCentrado(p, "INFORME DE FUMIGACIÓN CON BROMURO DE METILO");
+        TituloCentrado(p, Str(m, "tipoFumigacionOficial"));
         Linea(p);
-        N(p, new[] { titulo }, null, new[] { "B" }, 5, 10);
+        Fila(p, new[] { titulo }, null, new[] { "B" }, 5, 10);
         Linea(p);
-        N7(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
-        N7(p, new[] { Str(m, "tipoFumigacionOficial"), Str(m, "camara"), Str(m, "inicio"), Str(m, "informe") }, "");
-        N7(p, new[] { "Solicitud:" }, "B");
+        FilaAlta(p, new[] { "Proceso:", "Sector:", "F/H Inicio", "F/H Informe" }, "B");
+        FilaAlta(p, new[] { Str(m, "tipoFumigacionOficial"), Str(m, "camara"), Str(m, "inicio"), Str(m, "informe") }, "");
+        FilaAlta(p, new[] { "Solicitud:" }, "B");
         Linea(p);
     }
 
@@ -130,11 +130,11 @@ internal static class PdfInforme
             var c = P(m, clave);
             if (c.ValueKind != JsonValueKind.Object)
             {
-                N8(pdf, new[] { etiqueta, "--" }, new double[] { 8, 15 }, B(""));
+                FilaNormal(pdf, new[] { etiqueta, "--" }, new double[] { 8, 15 }, B(""));
             }
             else
             {
-                N8(pdf, new[] { etiqueta, Gr(Num(c, "dosis")) + "  (gr/m3)",
+                FilaNormal(pdf, new[] { etiqueta, Gr(Num(c, "dosis")) + "  (gr/m3)",
                     "T.Min:", F1(Num(c, "temperatura")) + "(°C)", "F/H:", Str(c, "fecha"),
                     "Cant inyec:", Gr(Num(c, "masa")) + "(Kg)" },
                     new double[] { 8, 15, 7, 15, 6, 21, 13, 15 },
@@ -148,27 +148,27 @@ internal static class PdfInforme
         // Balances 1 and 2 (indices 0 and 1) belong to the injection, balances 3 and 4 (indices 2
         // and 3) to the re-injection, but the labels keep saying Bal. 1 and Bal.2.
         foreach (var (titulo, bal1, bal2, inicio, fin, total) in new[] {
-            ("INYECCIÓN",   0, 1, Fy(iny, "tiempoInyeccionInicial"), Fy(iny, "tiempoInyeccionFinal"),      Gr(Num(iny, "totalPesoInyeccion"))),
-            ("Re-INYECCIÓN",2, 3, Fy(iny, "tiempoReinyeccionInicial"),  Fy(iny, "tiempoReinyeccionFinal"),       Gr(Num(iny, "totalPesoReinyeccion"))) })
+            ("INYECCIÓN",   0, 1, FechaONula(iny, "tiempoInyeccionInicial"), FechaONula(iny, "tiempoInyeccionFinal"),      Gr(Num(iny, "totalPesoInyeccion"))),
+            ("Re-INYECCIÓN",2, 3, FechaONula(iny, "tiempoReinyeccionInicial"),  FechaONula(iny, "tiempoReinyeccionFinal"),       Gr(Num(iny, "totalPesoReinyeccion"))) })
         {
-            N7(pdf, new[] { titulo }, "BU");
-            N8(pdf, new[] { "Peso Ini Bal. 1", PesoTexto(P(iny, "pesoInyeccion"), bal1) + " (Kg)",
+            FilaAlta(pdf, new[] { titulo }, "BU");
+            FilaNormal(pdf, new[] { "Peso Ini Bal. 1", PesoTexto(P(iny, "pesoInyeccion"), bal1) + " (Kg)",
                 "Peso ini Bal.2", PesoTexto(P(iny, "pesoInyeccion"), bal2) + " (Kg)", "Inicio Iny.", inicio ?? "--" }, w2, B(""));
-            N8(pdf, new[] { "Peso Fin Bal. 1", PesoTexto(P(iny, "pesoReinyeccion"), bal1) + " (Kg)",
+            FilaNormal(pdf, new[] { "Peso Fin Bal. 1", PesoTexto(P(iny, "pesoReinyeccion"), bal1) + " (Kg)",
                 "Peso Fin Bal.2", PesoTexto(P(iny, "pesoReinyeccion"), bal2) + " (Kg)", "Fin Iny.", fin ?? "--" }, w2, B(""));
-            N8(pdf, new[] { "Inyec Bal. 1", Inyec(iny, bal1) + " (Kg)", "Inyec bal.2",
+            FilaNormal(pdf, new[] { "Inyec Bal. 1", Inyec(iny, bal1) + " (Kg)", "Inyec bal.2",
                 Inyec(iny, bal2) + " (Kg)", "Total Iny:", total + " (Kg)" }, w2, new[] { "", "", "", "", "B", "" });
             Linea(pdf);
         }
 
-        N7(pdf, new[] { "TOTAL INYECTADO" }, "BU");
-        N8(pdf, new[] { "Inyeccion:", Gr(Num(iny, "totalPesoInyeccion")) + " (kg)",
+        FilaAlta(pdf, new[] { "TOTAL INYECTADO" }, "BU");
+        FilaNormal(pdf, new[] { "Inyeccion:", Gr(Num(iny, "totalPesoInyeccion")) + " (kg)",
             "Reinyección:", Gr(Num(iny, "totalPesoReinyeccion")) + " (Kg)",
             "Total:", Gr(Num(iny, "totalPesoConsumido")) + " (Kg)" },
             new double[] { 15, 10, 15, 10, 15, 10 }, new[] { "B", "", "B", "", "B", "" });
         Linea(pdf);
 
-        N7(pdf, new[] { "TEMPERATURAS INICIALES" }, "BU");
+        FilaAlta(pdf, new[] { "TEMPERATURAS INICIALES" }, "BU");
         {
             var insp = new List<string> { "Ingresadas por insp:" };
             string[] etiquetas = { "Amb:", "Ppa 1:", "Ppa 2:", "Ppa 3:", "Ppa 4:", "Ppa 5:" };
@@ -182,40 +182,40 @@ internal static class PdfInforme
                 // Readings arrive in tenths of a degree; 253 is printed as "25.3(°C)".
                 insp.Add(v.ValueKind == JsonValueKind.Number ? F1(v.GetDecimal() / 10m) + "(°C)" : "NR");
             }
-            N8(pdf, insp.ToArray(),
+            FilaNormal(pdf, insp.ToArray(),
                 new double[] { 18, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7, 6, 7 },
                 new[] { "B", "B", "", "B", "", "B", "", "B", "", "B", "", "B", "" });
         }
         Linea(pdf);
 
         JsonElement datos = P(m, "productos");
-        N7(pdf, new[] { "DETALLE DE PRODUCTOS" }, "BU");
+        FilaAlta(pdf, new[] { "DETALLE DE PRODUCTOS" }, "BU");
         var w3 = new double[] { 14, 10, 10, 24, 21, 21 };
-        N8(pdf, new[] { "Producto", "#Pallets", "#Cajas", "Procedencia", "Origen", "Destino" }, w3, B(""));
+        FilaNormal(pdf, new[] { "Producto", "#Pallets", "#Cajas", "Procedencia", "Origen", "Destino" }, w3, B(""));
         Linea(pdf);
         decimal tp = 0, tc = 0;
         // Only one product line is printed. With no product1, the totals stay at 0.
         if (Str(datos, "producto1").Trim() != "")
         {
             tp = Num(datos, "pallets1"); tc = Num(datos, "cajas1");
-            N8(pdf, new[] { Str(datos, "producto1"), Gr(tp), Gr(tc), Str(datos, "procedencia1"),
+            FilaNormal(pdf, new[] { Str(datos, "producto1"), Gr(tp), Gr(tc), Str(datos, "procedencia1"),
                 Str(datos, "origen1"), Str(datos, "destino1") }, w3, B(""));
         }
-        N8(pdf, new[] { "TOTALES:", Gr(tp), Gr(tc), "", "", "" }, w3, new[] { "B", "", "", "", "", "" });
+        FilaNormal(pdf, new[] { "TOTALES:", Gr(tp), Gr(tc), "", "", "" }, w3, new[] { "B", "", "", "", "", "" });
         Linea(pdf);
 
-        N7(pdf, new[] { "CERTIFICADOS" }, "BU");
+        FilaAlta(pdf, new[] { "CERTIFICADOS" }, "BU");
         var w4 = new double[] { 25, 15, 5, 15 };
-        N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado1Ini"), "al", Str(datos, "certificado1Fin") }, w4, B(""));
+        FilaNormal(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado1Ini"), "al", Str(datos, "certificado1Fin") }, w4, B(""));
         if (Str(datos, "certificado2Ini").Trim() != "")
-            N8(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado2Ini").Trim(), "al", Str(datos, "certificado2Fin").Trim() }, w4, B(""));
+            FilaNormal(pdf, new[] { "Cert. correlativo #:", Str(datos, "certificado2Ini").Trim(), "al", Str(datos, "certificado2Fin").Trim() }, w4, B(""));
         Linea(pdf);
-        N8(pdf, new[] { "INSPECTOR:", Str(datos, "inspector"), "OPERADOR :", Str(datos, "operador") },
+        FilaNormal(pdf, new[] { "INSPECTOR:", Str(datos, "inspector"), "OPERADOR :", Str(datos, "operador") },
             new double[] { 15, 25, 15, 25 }, new[] { "B", "", "B", "" });
         Linea(pdf);
-        N7(pdf, new[] { "OBSERVACIONES" }, "BU");
-        Titulo1(pdf, new string(' ', 91));
-        Titulo1(pdf, new string(' ', 91));
+        FilaAlta(pdf, new[] { "OBSERVACIONES" }, "BU");
+        TituloCentrado(pdf, new string(' ', 91));
+        TituloCentrado(pdf, new string(' ', 91));
 
         // Página 2: TEMPERATURAS Y EVENTOS
         {
@@ -225,16 +225,16 @@ internal static class PdfInforme
             var unds = new[] { "", "" }.Concat(Enumerable.Repeat("(°C)", 17)).Concat(new[] { "", "", "" }).ToArray();
             // Starting above the threshold forces a header page before the first reading. After
             // that, a new page begins every 36 rows.
-            int y = 300;
+            int filas = 300;
             foreach (var l in P(m, "lecturas").EnumerateArray())
             {
-                if (++y > 35)
+                if (++filas > 35)
                 {
                     Cabecera(pdf, m, "2.- TEMPERATURAS Y EVENTOS");
                     Linea(pdf);
-                    N20(pdf, cab, w5, "B");
-                    N20(pdf, unds, w5, "");
-                    y = 0;
+                    FilaChica(pdf, cab, w5, "B");
+                    FilaChica(pdf, unds, w5, "");
+                    filas = 0;
                 }
                 var linea = new List<string> { Str(l, "fechaIso"), Str(l, "hora") };
                 foreach (var t in P(l, "temperaturas").EnumerateArray())
@@ -248,10 +248,10 @@ internal static class PdfInforme
                 linea.Add(Str(l, "valvula"));
                 linea.Add(Str(l, "ventilador"));
                 linea.Add(Str(l, "dumper"));
-                N20(pdf, linea.ToArray(), w5, "");
+                FilaChica(pdf, linea.ToArray(), w5, "");
             }
             Linea(pdf);
-            N8(pdf, new[] { "Temperatura mínima del Proceso :", Str(m, "tempMinTexto") }, new double[] { 40, 60 }, new[] { "B", "" });
+            FilaNormal(pdf, new[] { "Temperatura mínima del Proceso :", Str(m, "tempMinTexto") }, new double[] { 40, 60 }, new[] { "B", "" });
             Linea(pdf);
         }
 
@@ -260,7 +260,7 @@ internal static class PdfInforme
             // The count of concentration names chooses the column layout: 3, 4, or anything else,
             // which gets the 6-point layout. This throws if "nombresConcentracion" is not an array.
             int cc = P(m, "nombresConcentracion").GetArrayLength();
-            N7(pdf, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
+            FilaAlta(pdf, new[] { "3.- REGISTRO DE CONCENTRACIONES" }, "B");
             Linea(pdf);
             string[] cab; double[] w6;
             switch (cc)
@@ -272,7 +272,7 @@ internal static class PdfInforme
                 default: cab = new[] { "Fecha", "Hora", "Pta.", "Med.", "Fdo.", "Int.Pta.", "Int.Fdo.", "Extra", "Reg.", "Equ." };
                         w6 = new[] { 10.0, 9, 9, 9, 9, 9, 9, 9, 10, 10 }; break;
             }
-            N8(pdf, cab, w6, Enumerable.Repeat("B", cab.Length).ToArray());
+            FilaNormal(pdf, cab, w6, Enumerable.Repeat("B", cab.Length).ToArray());
             // Four columns are fixed (date, time, responsible, equipment); the rest hold point
             // values. Missing values print as blank and extra values are dropped.
             int ccr = cab.Length - 4;
@@ -284,7 +284,7 @@ internal static class PdfInforme
                 {
                     Cabecera(pdf, m, "3.- REGISTRO DE CONCENTRACIONES (cont.)");
                     Linea(pdf);
-                    N8(pdf, cab, w6, Enumerable.Repeat("B", cab.Length).ToArray());
+                    FilaNormal(pdf, cab, w6, Enumerable.Repeat("B", cab.Length).ToArray());
                 }
                 var linea = new List<string> { Str(l, "fechaIso"), Str(l, "hora") };
                 var valores = P(l, "valores").EnumerateArray().Select(v => v.GetInt32()).ToList();
@@ -292,13 +292,13 @@ internal static class PdfInforme
                     linea.Add(c < valores.Count ? (valores[c] == -555 ? "---" : valores[c].ToString(Inv)) : "");
                 linea.Add(Str(l, "genero"));
                 linea.Add(Str(l, "tipo"));
-                N8(pdf, linea.ToArray(), w6, B(""));
+                FilaNormal(pdf, linea.ToArray(), w6, B(""));
             }
             Linea(pdf);
             Linea(pdf);
             Linea(pdf);
-            Titulo1(pdf, new string(' ', 76));
-            Titulo1(pdf, "FIRMA SUPERVISOR");
+            TituloCentrado(pdf, new string(' ', 76));
+            TituloCentrado(pdf, "FIRMA SUPERVISOR");
         }
 
         // Página 4: ALARMAS
@@ -306,33 +306,33 @@ internal static class PdfInforme
             var w7 = new double[] { 15, 15, 70 };
             // Same paging as the readings: a header page before the first alarm, then 36 alarms
             // per page.
-            int y = 300;
+            int filas = 300;
             foreach (var l in P(m, "mensajes").EnumerateArray())
             {
-                if (++y > 35)
+                if (++filas > 35)
                 {
                     Cabecera(pdf, m, "4.- ALARMAS EMITIDAS DURANTE EL PROCESO");
                     Linea(pdf);
-                    N8(pdf, new[] { "Fecha", "Hora", "Mensaje" }, w7, B("BBB"));
-                    y = 0;
+                    FilaNormal(pdf, new[] { "Fecha", "Hora", "Mensaje" }, w7, B("BBB"));
+                    filas = 0;
                 }
-                N8(pdf, new[] { Str(l, "fecha"), Str(l, "hora"), Str(l, "texto") }, w7, B(""));
+                FilaNormal(pdf, new[] { Str(l, "fecha"), Str(l, "hora"), Str(l, "texto") }, w7, B(""));
             }
             Linea(pdf);
             Linea(pdf);
             Linea(pdf);
             Linea(pdf);
-            Titulo1(pdf, new string(' ', 69));
-            Titulo1(pdf, "FIRMA INSPECTOR");
-            N7(pdf, new[] { new string(' ', 69), "", new string(' ', 69) }, "U");
+            TituloCentrado(pdf, new string(' ', 69));
+            TituloCentrado(pdf, "FIRMA INSPECTOR");
+            FilaAlta(pdf, new[] { new string(' ', 69), "", new string(' ', 69) }, "U");
             // The leading and trailing spaces position the labels under the signature underlines
             // of the previous row.
-            N7(pdf, new[] { "         TIMBRE VALIDACION                           ", "", "       FIRMA Y TIMBRE SUPERVISOR                          " }, "");
+            FilaAlta(pdf, new[] { "         TIMBRE VALIDACION                           ", "", "       FIRMA Y TIMBRE SUPERVISOR                          " }, "");
         }
         return pdf.Save();
     }
 
-    private static string? Fy(JsonElement iny, string n)
+    private static string? FechaONula(JsonElement iny, string n)
     {
         var v = P(iny, n);
         return v.ValueKind == JsonValueKind.String ? v.GetString() : null;
