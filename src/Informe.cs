@@ -58,9 +58,9 @@ internal static class Informe
         // events. A null or zero derivada_de falls back to this id.
         dynamic fum=Fila(fumO);long derivada=(long)(fum["derivada_de"]!=null?L(fum,"derivada_de"):id); if(derivada==0)derivada=id;
         dynamic planta=Fila(await db.QuerySingleAsync("select * from fum_planta where id=1"));
-        var camO=await db.QuerySingleOrDefaultAsync("select * from fum_camara where id=@c",new{c=(object)I(fum,"camara")});
+        var camO=await db.QuerySingleOrDefaultAsync("select * from fum_camara where id=@c",new{c=I(fum,"camara")});
         dynamic cam=camO!=null?Fila(camO):new Dictionary<string,object>();
-        var tipoO=await db.QuerySingleOrDefaultAsync("select * from fum_tipofumigacion where id=@t",new{t=(object)I(fum,"tipofumigacion")});
+        var tipoO=await db.QuerySingleOrDefaultAsync("select * from fum_tipofumigacion where id=@t",new{t=I(fum,"tipofumigacion")});
         dynamic tipo=tipoO!=null?Fila(tipoO):new Dictionary<string,object>();
         var datosO=await db.QuerySingleOrDefaultAsync("select * from fum_fumigaciondatos where fumigacion=@id",new{id});
         dynamic datos=datosO!=null?Fila(datosO):new Dictionary<string,object>();
